@@ -25,7 +25,7 @@ namespace elkcollect.Tests
             CollectHelper._elk = new ElasticClient(new ConnectionSettings(new Uri(Url)));
             CollectHelper._connection_string = Pg;
             CollectHelper.asset_tag = Guid.NewGuid().ToString();
-            Sql("truncate bp.vmware_esx_servers, bp.backups_hash_values; analyze bp.backups_hash_values");
+            Sql("truncate bp.vmware_esx_servers, bp.backups_hash_values");
         }
 
         static string FreeUrl()
