@@ -79,10 +79,12 @@ namespace elkcollect.Tests
 
             CollectHelper.IndexSockets("SOC=ten");
             Assert.Equal(-1, (int)Doc("ueb-sockets")["license_sockets"]);
+            Assert.Null((int?)Doc("ueb-sockets")["free_sockets"]);
 
             CollectHelper._connection_string = NoRole;
             CollectHelper.IndexSockets("SOC=8");
             Assert.Equal(-1, (int)Doc("ueb-sockets")["vmware_sockets"]);
+            Assert.Null((int?)Doc("ueb-sockets")["free_sockets"]);
         }
 
         [Fact]
