@@ -3,7 +3,6 @@ using System.Linq;
 using Nest;
 using Npgsql;
 using System.Security.Cryptography;
-using System.Data.SqlClient;
 
 namespace elkcollect.Helper
 {
