@@ -45,7 +45,7 @@ namespace elkcollect.Helper
             }
 
             // When either side is -1 the difference is not meaningful, so free_sockets is left null.
-            dynamic_Document.free_sockets = dynamic_Document.license_sockets == -1 || dynamic_Document.vmware_sockets == -1 ? null : (dynamic) dynamic_Document.license_sockets - dynamic_Document.vmware_sockets;
+            dynamic_Document.free_sockets = dynamic_Document.license_sockets == -1 || dynamic_Document.vmware_sockets == -1 ? null : dynamic_Document.license_sockets - dynamic_Document.vmware_sockets;
 
             var response = _elk.Index<object>((object)dynamic_Document, i => i
                 .Index("ueb-sockets")

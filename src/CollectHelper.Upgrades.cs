@@ -63,9 +63,7 @@ namespace elkcollect.Helper
                         dpart.RemoveAt(4);
                         sdata = string.Join(" ", dpart.ToArray());
 
-                        var time = DateTime.ParseExact(sdata, "ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture);
-
-                        data.begin_date = time;
+                        data.begin_date = DateTime.ParseExact(sdata, "ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture);
 
                     }
                     catch
@@ -74,9 +72,7 @@ namespace elkcollect.Helper
                     }
                     try
                     {
-                        string to_version = item.Split(new string[] { " version " }, StringSplitOptions.None)[1].Trim().Split()[0];
-
-                        data.to_version = to_version;
+                        data.to_version = item.Split(new string[] { " version " }, StringSplitOptions.None)[1].Trim().Split()[0];
                     }
                     catch
                     {
@@ -95,9 +91,7 @@ namespace elkcollect.Helper
                         dpart.RemoveAt(4);
                         sdata = string.Join(" ", dpart.ToArray());
 
-                        var time = DateTime.ParseExact(sdata, "ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture);
-
-                        data.end_date = time;
+                        data.end_date = DateTime.ParseExact(sdata, "ddd MMM d HH:mm:ss yyyy", CultureInfo.InvariantCulture);
                     }
                     catch
                     {
@@ -108,12 +102,9 @@ namespace elkcollect.Helper
 
                         // The END line carries both versions: the word after " version " is the
                         // starting one, the word after " to " the target.
-                        string begin_version = item.Split(new string[] { " version " }, StringSplitOptions.None)[1].Trim().Split()[0];
+                        data.begin_version = item.Split(new string[] { " version " }, StringSplitOptions.None)[1].Trim().Split()[0];
 
-                        data.begin_version = begin_version;
-
-                        string end_version = item.Split(new string[] { " to " }, StringSplitOptions.None)[1].Trim().Split()[0];
-                        data.end_version = end_version;
+                        data.end_version = item.Split(new string[] { " to " }, StringSplitOptions.None)[1].Trim().Split()[0];
 
                     }
                     catch
@@ -139,9 +130,7 @@ namespace elkcollect.Helper
                 dynamic linha = QuerySql("reltuples", "bpdb", "SELECT reltuples AS approximate_row_count FROM pg_class WHERE relname = 'backups_hash_values'", true).FirstOrDefault();
                 // The row's reltuples member holds an object whose approximate_row_count is the
                 // estimate. Any failure here stores -1 instead.
-                var reltuples = linha.reltuples.approximate_row_count;
-
-                data.reltuples = reltuples;
+                data.reltuples = linha.reltuples.approximate_row_count;
 
                 Console.WriteLine("[*][ " + DateTime.Now.ToString() + " ] End Indexing backups_hash_values count...");
             }
